@@ -5,7 +5,7 @@
  * OnSavingChanges first and then the base save, so subscribers see values before the database is
  * written. The NoAudit variants skip straight to the base save. Property values go through
  * enum-to-string conversion and the ignore and hide attributes. Key values are read by reflection
- * from the entity object.
+ * from the entity object, and a shadow key's from its entry.
  */
 using Dalrimex.Audit.Core;
 using Dalrimex.Audit.DataAnnotations;
@@ -113,7 +113,7 @@ namespace Dalrimex.Audit.EntityFrameworkCore
                     break;
             };
 
-            properties.Where(i => !i.Metadata.PropertyInfo.GetCustomAttributes(typeof(AuditIgnoreAttribute), true).Any())
+            properties.Where(i => i.Metadata.PropertyInfo?.GetCustomAttributes(typeof(AuditIgnoreAttribute), true).Any() != true)
                 .ToList()
                 .ForEach(property =>
                 {
@@ -126,7 +126,7 @@ namespace Dalrimex.Audit.EntityFrameworkCore
                     };
 
                     // SingleOrDefault allows at most one AuditHide attribute on a property.
-                    AuditHideAttribute auditHide = (AuditHideAttribute)property.Metadata.PropertyInfo.GetCustomAttributes(typeof(AuditHideAttribute), true).SingleOrDefault();
+                    AuditHideAttribute auditHide = (AuditHideAttribute)property.Metadata.PropertyInfo?.GetCustomAttributes(typeof(AuditHideAttribute), true).SingleOrDefault();
                     if (auditHide != null)
                     {
                         changedProperty.NewData = auditHide.ReplaceValue;
@@ -178,14 +178,15 @@ namespace Dalrimex.Audit.EntityFrameworkCore
 
             // The base type's entity metadata is used when the model knows that type, and the
             // entity's own type otherwise, so a runtime subclass of a mapped type still finds its
-            // key.
+            // key. A shared-type entity, such as a type owned twice, is not found by type, so the
+            // entry's own metadata gives its key.
             var type = entity.Entity.GetType().BaseType;
             if (Model.FindEntityType(type) is null)
             {
                 type = entity.Entity.GetType();
             }
 
-            return Model.FindEntityType(type)?.FindPrimaryKey().Properties;
+            return (Model.FindEntityType(type) ?? entity.Metadata).FindPrimaryKey().Properties;
         }
 
         private object? getPropertyValue(EntityEntry entity, string property)
@@ -196,8 +197,9 @@ namespace Dalrimex.Audit.EntityFrameworkCore
                 type = entity.Entity.GetType();
             }
 
-            // The value is read by CLR reflection on the chosen type, not from the EntityEntry.
-            return type.GetProperty(property).GetValue(entity.Entity);
+            // The value is read by CLR reflection on the chosen type; only a shadow key, which has
+            // no CLR property, is read from the EntityEntry.
+            return type.GetProperty(property)?.GetValue(entity.Entity) ?? entity.Property(property).CurrentValue;
 
         }
     }

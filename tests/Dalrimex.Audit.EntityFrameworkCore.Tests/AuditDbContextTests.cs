@@ -19,7 +19,7 @@ public class AuditDbContextTests
 
         modified.Name = "new";
         context.Items.Remove(deleted);
-        context.Items.Add(new Item { Name = "added" });
+        context.Items.Add(new Item { Name = "added", Home = new Address { City = "Oslo" } });
         context.Links.Add(new Link { LeftId = 1, RightId = 2 });
         AuditEvent[] events = [];
         var itemsInHandler = -1;
@@ -31,7 +31,7 @@ public class AuditDbContextTests
 
         context.SaveChanges();
 
-        Assert.Equal(4, events.Length);
+        Assert.Equal(5, events.Length);
         Assert.Equal(3, itemsInHandler);
         Assert.Equal(new[] { "added", "kept", "new" }, context.Items.AsNoTracking().Select(i => i.Name).OrderBy(n => n).ToArray());
         Assert.Equal(1, context.Links.AsNoTracking().Count());
@@ -49,6 +49,9 @@ public class AuditDbContextTests
         Assert.Equal("Added", linkEvent.Action);
         Assert.Equal(new Dictionary<string, object> { ["LeftId"] = 1, ["RightId"] = 2 }, linkEvent.PrimaryKeys);
         Assert.Contains(events, e => e.Action == "Added" && e.ChangedProperties.Any(p => p.Name == "Name" && "added".Equals(p.NewData)));
+
+        var home = Assert.Single(events, e => e.ChangedProperties.Any(p => p.Name == "City"));
+        Assert.Equal(home.ChangedProperties.Single(p => p.Name == "ItemId").NewData, home.PrimaryKeys["ItemId"]);
     }
 
     [Fact]

@@ -25,6 +25,15 @@ public class Item
     public string? Note { get; set; }
     [AuditHide("***")]
     public string? Secret { get; set; }
+    public Address? Home { get; set; }
+    public Address? Work { get; set; }
+}
+
+// Owned twice, so it is a shared-type entity whose key, ItemId, is a shadow property.
+[Owned]
+public class Address
+{
+    public string City { get; set; } = string.Empty;
 }
 
 public class Link
