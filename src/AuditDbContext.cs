@@ -147,9 +147,9 @@ namespace Dalrimex.Audit.EntityFrameworkCore
         {
             if (value != null)
             {
-                if (value?.GetType().IsEnum == true)
+                if (value.GetType().IsEnum)
                 {
-                    return value?.ToString();
+                    return value.ToString();
                 }
             }
 
